@@ -281,6 +281,7 @@ namespace MidaZa
             content.Controls.Add(lblFeatures);
 
             Controls.Add(content);
+            content.BringToFront();
         }
 
         private void UpdateStatusLabel()

@@ -170,6 +170,7 @@ namespace MidaZa
             pnlPagesContainer.Controls.Add(pnlPageVideo);
 
             this.Controls.Add(pnlPagesContainer);
+            pnlPagesContainer.BringToFront();
 
             // Video playback timer
             videoPlayTimer = new System.Windows.Forms.Timer { Interval = 33 };
@@ -272,6 +273,7 @@ namespace MidaZa
                 Padding = new Padding(16), AutoScroll = true
             };
             BuildImageControls(pnlLeft);
+            for (int i = 1; i < pnlLeft.Controls.Count; i++) pnlLeft.Controls[i].BringToFront();
             pnl.Controls.Add(pnlLeft);
 
             var splitter = new Splitter { Dock = DockStyle.Left, Width = 4, BackColor = Color.FromArgb(28, 32, 44) };
@@ -282,6 +284,7 @@ namespace MidaZa
             };
             BuildImageCanvasArea(pnlCenter);
             pnl.Controls.Add(pnlCenter);
+            pnlCenter.BringToFront();
         }
 
         private void BuildImageControls(Panel pnl)
@@ -380,6 +383,7 @@ namespace MidaZa
 
             imageCanvas = new ImageCanvasControl { Dock = DockStyle.Fill, BackColor = Color.Black };
             pnl.Controls.Add(imageCanvas);
+            imageCanvas.BringToFront();
         }
 
         private void BuildVideoPage(Panel pnl)
@@ -389,6 +393,7 @@ namespace MidaZa
                 Padding = new Padding(16), AutoScroll = true
             };
             BuildVideoControls(pnlLeft);
+            for (int i = 1; i < pnlLeft.Controls.Count; i++) pnlLeft.Controls[i].BringToFront();
             pnl.Controls.Add(pnlLeft);
 
             var splitter = new Splitter { Dock = DockStyle.Left, Width = 4, BackColor = Color.FromArgb(28, 32, 44) };
@@ -399,6 +404,7 @@ namespace MidaZa
             };
             BuildVideoMonitorArea(pnlCenter);
             pnl.Controls.Add(pnlCenter);
+            pnlCenter.BringToFront();
         }
 
         private void BuildVideoControls(Panel pnl)
@@ -488,6 +494,7 @@ namespace MidaZa
 
             videoCanvas = new VideoMonitorCanvasControl(this) { Dock = DockStyle.Fill, BackColor = Color.Black };
             pnl.Controls.Add(videoCanvas);
+            videoCanvas.BringToFront();
 
             Panel pnlTransport = new Panel { Dock = DockStyle.Bottom, Height = 38, BackColor = Color.FromArgb(14, 16, 22), Padding = new Padding(6) };
             Button btnPlay = CreateDarkButton("▶ Play / Pause");
