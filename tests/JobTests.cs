@@ -109,42 +109,32 @@ namespace MidaZa.Tests
         [Fact]
         public void InsertToTimeline_SendsEachFileToEditorAndNoticesMissingFile()
         {
-            var editor = new EditorStandIn.EditorStandIn();
-            editor.Start();
-            try
-            {
-                MainForm form = Open();
-                Click(Button(form, "⚡ Generate High-Res Image"), Ok);
-                Assert.Contains("Successfully placed media", Click(Button(form, "📥 Insert to Video Editor Timeline"), Ok).Single());
-                Button(form, "🎬 AI Video Studio").PerformClick();
-                Click(Button(form, "🎬 Generate AI Video Clip"), Ok);
-                Click(Button(form, "📥 Insert to Video Editor Timeline"), Ok);
-                Assert.Equal(new[] { form.LastGeneratedImagePath + " image 6", form.LastGeneratedVideoPath + " video 6" },
-                    editor.Timeline.Select(c => c.FilePath + " " + c.Type + " " + c.Duration));
+            var editor = StartEditor();
+            MainForm form = Open();
+            Click(Button(form, "⚡ Generate High-Res Image"), Ok);
+            Assert.Contains("Successfully placed media", Click(Button(form, "📥 Insert to Video Editor Timeline"), Ok).Single());
+            Button(form, "🎬 AI Video Studio").PerformClick();
+            Click(Button(form, "🎬 Generate AI Video Clip"), Ok);
+            Click(Button(form, "📥 Insert to Video Editor Timeline"), Ok);
+            Assert.Equal(new[] { form.LastGeneratedImagePath + " image 6", form.LastGeneratedVideoPath + " video 6" },
+                editor.Timeline.Select(c => c.FilePath + " " + c.Type + " " + c.Duration));
 
-                File.Delete(form.LastGeneratedVideoPath);
-                Assert.Contains("No media file available", Click(Button(form, "📥 Insert to Video Editor Timeline"), Ok).Single());
-                Assert.Equal(2, editor.Timeline.Count);
-            }
-            finally { editor.Stop(); }
+            File.Delete(form.LastGeneratedVideoPath);
+            Assert.Contains("No media file available", Click(Button(form, "📥 Insert to Video Editor Timeline"), Ok).Single());
+            Assert.Equal(2, editor.Timeline.Count);
         }
 
         [Fact]
         public void CaptureFrame_ShowsEditorFrameOnImagePage()
         {
-            var editor = new EditorStandIn.EditorStandIn();
-            editor.Start();
-            try
-            {
-                MainForm form = Open();
-                Button(form, "🎬 AI Video Studio").PerformClick();
-                Assert.Contains("frame received", Click(Button(form, "📸 Capture Frame from Editor"), Ok).Single());
-                Assert.Equal("image", form.ActivePage);
-                Bitmap shown = Field<Bitmap>(Find<ImageCanvasControl>(form, c => true), "image");
-                Assert.Equal(new Size(1280, 720), shown.Size);
-                Assert.Equal(Color.FromArgb(20, 25, 45), shown.GetPixel(5, 5));
-            }
-            finally { editor.Stop(); }
+            StartEditor();
+            MainForm form = Open();
+            Button(form, "🎬 AI Video Studio").PerformClick();
+            Assert.Contains("frame received", Click(Button(form, "📸 Capture Frame from Editor"), Ok).Single());
+            Assert.Equal("image", form.ActivePage);
+            Bitmap shown = Field<Bitmap>(Find<ImageCanvasControl>(form, c => true), "image");
+            Assert.Equal(new Size(1280, 720), shown.Size);
+            Assert.Equal(Color.FromArgb(20, 25, 45), shown.GetPixel(5, 5));
         }
 
         [Fact]

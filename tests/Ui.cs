@@ -22,6 +22,7 @@ namespace MidaZa.Tests
         protected static readonly string KeyFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fal_api_key.txt");
         protected readonly string Home = Path.Combine(Path.GetTempPath(), "midaza-" + Guid.NewGuid().ToString("N"));
         protected readonly List<Form> Forms = new List<Form>();
+        private EditorStandIn.EditorStandIn editor;
 
         protected Ui()
         {
@@ -33,6 +34,7 @@ namespace MidaZa.Tests
         public void Dispose()
         {
             foreach (Form form in Forms) if (!form.IsDisposed) form.Close();
+            editor?.Stop();
             File.Delete(KeyFile);
             Directory.Delete(Home, true);
         }
@@ -44,6 +46,14 @@ namespace MidaZa.Tests
             form.Show();
             Application.DoEvents();
             return form;
+        }
+
+        /// <summary>Starts the video editor stand-in on 8090; it stops after the test.</summary>
+        protected EditorStandIn.EditorStandIn StartEditor()
+        {
+            editor = new EditorStandIn.EditorStandIn();
+            editor.Start();
+            return editor;
         }
 
         protected static string Get(string path)
@@ -102,7 +112,8 @@ namespace MidaZa.Tests
 
         protected static readonly Action<Form> Ok = box => Button(box, "OK").PerformClick();
 
-        /// <summary>Types the name into the save dialog's file name box and clicks Save.</summary>
+        /// <summary>Types the name into the save dialog's file name box and clicks Save. Mono's dialog
+        /// hangs when Save is clicked while it is still filling its file list, so it waits first.</summary>
         protected static Action<Form> SaveAs(string path) => dialog => {
             Find<ComboBox>(dialog, c => c.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
             Wait(500);
