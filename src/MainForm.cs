@@ -527,12 +527,14 @@ namespace MidaZa
 
             new Thread(() => {
                 // Steps 0, 10, ..., 100 give 11 updates of 80 ms each, about 0.9 s. Invoke blocks
-                // the worker until the UI thread has applied each value.
+                // the worker until the UI thread has applied each value. Once the window is closed,
+                // Invoke throws InvalidOperationException (ObjectDisposedException if it was
+                // waiting), and the worker stops instead of crashing the process.
                 for (int i = 0; i <= 100; i += 10)
                 {
                     Thread.Sleep(80);
                     int curI = i;
-                    this.Invoke(new Action(() => { pbImageProgress.Value = curI; }));
+                    try { this.Invoke(new Action(() => { pbImageProgress.Value = curI; })); } catch (InvalidOperationException) { return; }
                 }
 
                 // The size is chosen by the leading ratio text of the selected item, so renaming
@@ -575,14 +577,14 @@ namespace MidaZa
                 // not disposed in this method.
                 this.currentImagePreview = bmp;
 
-                this.Invoke(new Action(() => {
+                try { this.Invoke(new Action(() => {
                     pbImageProgress.Value = 100;
                     btnGenImage.Enabled = true;
                     btnGenImage.Text = "⚡ Generate High-Res Image";
                     imageCanvas.SetImage(bmp);
                     lblStatusBar.Text = "✔ Generated image saved to: " + outPath;
                     MessageBox.Show("Image Generation Complete!\n\nSaved to:\n" + outPath + "\n\nClick 'Insert to Video Editor Timeline' to add this directly to your project.", "Generation Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }));
+                })); } catch (InvalidOperationException) { }
             }) { IsBackground = true }.Start();
         }
 
@@ -616,7 +618,8 @@ namespace MidaZa
                 {
                     Thread.Sleep(90);
                     int curI = i;
-                    this.Invoke(new Action(() => { pbVideoProgress.Value = curI; }));
+                    // As in the image worker, a closed window ends the worker.
+                    try { this.Invoke(new Action(() => { pbVideoProgress.Value = curI; })); } catch (InvalidOperationException) { return; }
                 }
 
                 // The licence is read again after the progress loop, so the tier text reflects the
@@ -628,7 +631,7 @@ namespace MidaZa
                 File.WriteAllText(outPath, "[SELDAREN AI VIDEO ARTIFACT]\nTier: " + tierNote + "\nPrompt: " + prompt + "\nModel: " + model + "\nDuration: " + dur + "s\nFormat: MP4 (H.264 High)");
                 LastGeneratedVideoPath = outPath;
 
-                this.Invoke(new Action(() => {
+                try { this.Invoke(new Action(() => {
                     pbVideoProgress.Value = 100;
                     btnGenVideo.Enabled = true;
                     btnGenVideo.Text = "🎬 Generate AI Video Clip";
@@ -636,7 +639,7 @@ namespace MidaZa
                     videoPlayTimer.Start();
                     lblStatusBar.Text = "✔ Video generated and saved to: " + outPath;
                     MessageBox.Show("Video Generation Complete!\n\nSaved to:\n" + outPath + "\n\nClick 'Insert to Video Editor Timeline' to place this onto your timeline tracks!", "Video Generation Complete", MessageBoxButtons.OK, MessageBoxIcon.Information);
-                }));
+                })); } catch (InvalidOperationException) { }
             }) { IsBackground = true }.Start();
         }
 
