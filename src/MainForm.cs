@@ -71,7 +71,7 @@ namespace MidaZa
             // Load the key before the layout is built. OutputDir and both subfolders must exist
             // before any generation, because the workers save straight into them without creating
             // folders.
-            FalApiKey = LoadOrPromptApiKey();
+            FalApiKey = LoadApiKey();
             
             // Set up default output directory under My Videos
             string docs = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
@@ -89,10 +89,10 @@ namespace MidaZa
         }
 
         /// <summary>
-        /// Despite the name, this never prompts. A missing or unreadable key file gives an empty
-        /// string, and surrounding whitespace or a trailing newline is trimmed off.
+        /// A missing or unreadable key file gives an empty string, and surrounding whitespace or a
+        /// trailing newline is trimmed off.
         /// </summary>
-        private string LoadOrPromptApiKey()
+        private string LoadApiKey()
         {
             string keyPath = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "fal_api_key.txt");
             if (File.Exists(keyPath))
