@@ -57,12 +57,12 @@ namespace MidaZa
             }
 
             // Draw text overlays like a professional broadcast monitor
-            using (Font monoFont = new Font("Segoe UI", 9, FontStyle.Bold))
+            using (Font overlayFont = new Font("Segoe UI", 9, FontStyle.Bold))
             using (SolidBrush whiteText = new SolidBrush(Color.White))
             using (SolidBrush cyanText = new SolidBrush(Color.FromArgb(0, 229, 255)))
             {
-                g.DrawString("SELDAREN AI VIDEO MONITOR (1080p 60fps)", monoFont, whiteText, dest.Left + 12, dest.Top + 12);
-                g.DrawString($"Time: {currentSec:0.00}s / {parent.GetVideoTotalDuration():0.0}s", monoFont, cyanText, dest.Left + 12, dest.Bottom - 30);
+                g.DrawString("SELDAREN AI VIDEO MONITOR (1080p 60fps)", overlayFont, whiteText, dest.Left + 12, dest.Top + 12);
+                g.DrawString($"Time: {currentSec:0.00}s / {parent.GetVideoTotalDuration():0.0}s", overlayFont, cyanText, dest.Left + 12, dest.Bottom - 30);
             }
 
             using (Pen borderPen = new Pen(Color.FromArgb(0, 229, 255), 2))
