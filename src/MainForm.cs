@@ -520,9 +520,8 @@ namespace MidaZa
             lblStatusBar.Text = "⏳ Generating AI image via selected model...";
             string prompt = txtImagePrompt.Text;
             // Read every control on the UI thread before starting the worker, since controls must
-            // not be touched from it. SelectedItem is never null because each list is DropDownList
+            // not be touched from it. SelectedItem is never null because the list is DropDownList
             // with index 0 preset.
-            string qModel = cbImageModel.SelectedItem.ToString();
             string ar = cbImageAspectRatio.SelectedItem.ToString();
 
             new Thread(() => {
