@@ -74,8 +74,8 @@ namespace MidaZa
             FalApiKey = LoadApiKey();
             
             // Set up default output directory under My Videos
-            string docs = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
-            OutputDir = Path.Combine(docs, "Seldaren Video Projects");
+            string videos = Environment.GetFolderPath(Environment.SpecialFolder.MyVideos);
+            OutputDir = Path.Combine(videos, "Seldaren Video Projects");
             string imgDir = Path.Combine(OutputDir, "AI_Images");
             string vidDir = Path.Combine(OutputDir, "AI_Videos");
             if (!Directory.Exists(imgDir)) Directory.CreateDirectory(imgDir);
